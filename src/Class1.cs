@@ -138,8 +138,8 @@ namespace KXAdapter
             {
                 // Reached only when kxPath names an existing file rather than a folder holding
                 // KXpert.exe. Dropping the last 11 characters, the length of "KXpert.exe" plus one
-                // separator, leaves the folder with its trailing backslash: "C:\KX\KXpert.exe"
-                // becomes "C:\KX\".
+                // separator, leaves the folder without its trailing backslash: "C:\KX\KXpert.exe"
+                // becomes "C:\KX".
                 kxPath = kxPath.Substring(0, kxPath.Length - 11);
                 return true;
             }
