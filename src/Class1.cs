@@ -153,12 +153,14 @@ namespace KXAdapter
         {
             // Each product records its version in its own subkey under the KXPert.exe App Paths
             // key; if the key or value is missing, the result is empty.
-            Microsoft.Win32.RegistryKey appkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\KXPert.exe" + "\\" + subkeyname);
-            if (appkey == null || appkey.GetValue("Version") == null)
+            using (Microsoft.Win32.RegistryKey appkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\KXPert.exe" + "\\" + subkeyname))
             {
-                return String.Empty;
+                if (appkey == null || appkey.GetValue("Version") == null)
+                {
+                    return String.Empty;
+                }
+                return appkey.GetValue("Version").ToString();
             }
-            return appkey.GetValue("Version").ToString();
         }
 
         /// <summary>
@@ -175,16 +177,16 @@ namespace KXAdapter
             }
 
             string installLoc = Convert.ToString(appkey.GetValue("Path"));
+            appkey.Close();
             if (String.IsNullOrEmpty(installLoc))
             {
                 // Falls back to the default value of the shared App Paths key when the per-product
                 // subkey has no Path. OpenSubKey returns null if that parent key is absent, and
                 // GetValue is then called on null.
-                installLoc =
-                    Convert.ToString(
-                        Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\KXPert.exe").
-                            GetValue(String.Empty));
-
+                using (Microsoft.Win32.RegistryKey kxkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\KXPert.exe"))
+                {
+                    installLoc = Convert.ToString(kxkey.GetValue(String.Empty));
+                }
             }
             if (String.IsNullOrEmpty(installLoc))
             {

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml;
 using Microsoft.Win32;
@@ -133,12 +135,16 @@ namespace KXAdapter.Tests
                 parent.SetValue(string.Empty, folder);
             Install("ORADM", null, null);
             Install("PLSQL", Path.Combine(folder, "KXpert.exe"), "2.0");
+            // Mono's registry keeps each key that is opened and not closed in this table.
+            IDictionary openKeys = (IDictionary)typeof(Registry).Assembly.GetType("Microsoft.Win32.KeyHandler").GetField("key_to_handler", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            int opened = openKeys.Count;
 
             XmlDocument doc = Describe();
 
             Assert.Equal(new[] { folder }, Values(doc, "//Program[@name='kxoraadm']/@installationLocation"));
             Assert.Equal(new[] { "0.0" }, Values(doc, "//Program[@name='kxoraadm']/@version"));
             Assert.Equal(new[] { folder }, Values(doc, "//Program[@name='kxplsql']/@installationLocation"));
+            Assert.Equal(opened, openKeys.Count);
         }
     }
 }
