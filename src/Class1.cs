@@ -226,7 +226,7 @@ namespace KXAdapter
             }
         }
 
-        private void AddProgram(QAITBase.AdapterDescribe d, string foldername, string progname, string displayname, string p1, string p2)
+        private void AddProgram(QAITBase.AdapterDescribe d, string foldername, string progname, string displayname, string platformcode, string secondplatformcode)
         {
 
             try
@@ -253,7 +253,7 @@ namespace KXAdapter
                 if (Directory.Exists(System.IO.Path.Combine(installLoc, foldername)))
                 {
                     CodeSite.Send("DirectoryExists", System.IO.Path.Combine(installLoc, foldername));
-                    QAITBase.Platform platform = d.Platforms[p1];
+                    QAITBase.Platform platform = d.Platforms[platformcode];
                     QAITBase.Program program = platform.Programs.Add(progname, version);
                     program.DisplayName = displayname;
                     program.InstallationLocation = installLoc;
@@ -266,9 +266,9 @@ namespace KXAdapter
                     AddNewFeature(program, "topic");
                     // DB2 is listed under both UDB and ZOS as the same Program object, so its
                     // license and features are shared.
-                    if (!String.IsNullOrEmpty(p2))
+                    if (!String.IsNullOrEmpty(secondplatformcode))
                     {
-                        platform = d.Platforms[p2];
+                        platform = d.Platforms[secondplatformcode];
                         platform.Programs.Add(program);
                     }
                 }
