@@ -234,8 +234,7 @@ namespace KXAdapter
 
                 CodeSite.EnterMethod("AddProgram");
                 Version version;
-                string installLoc = String.Empty;
-                installLoc = GetInstallLocation(foldername);
+                string installLoc = GetInstallLocation(foldername);
 
                 string ver = GetVersion(foldername);
                 if (!String.IsNullOrEmpty(ver))
